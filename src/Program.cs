@@ -14,7 +14,7 @@ namespace zensalio.startup
     internal static class App
     {
         public static string AppVersion = "3.0.0";
-        public static string ServerHost = "https://updates.example";
+        public static string ServerHost = Settings.Default.ServerHost;
         public static string Verfile = Path.Combine(Application.StartupPath, "version");
         public static int AppPort = 16155;
 

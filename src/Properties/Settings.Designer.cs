@@ -14,5 +14,16 @@ namespace zensalio.startup.Properties
                 return defaultInstance;
             }
         }
+
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://updates.example")]
+        public string ServerHost
+        {
+            get
+            {
+                return ((string)(this["ServerHost"]));
+            }
+        }
     }
 }
