@@ -128,6 +128,7 @@ namespace zensalio.startup
                 if (File.Exists(file_path) && !App.IsLocked(file_path))
                 {
                     File.Delete(file_path);
+                    File.Delete(file_path + ".config");
                 }
             })
             { IsBackground = true }.Start();
@@ -164,6 +165,11 @@ namespace zensalio.startup
                 }
             }
             File.Copy(Application.ExecutablePath, new_file);
+            //updater 也要读取同样的设置(ServerHost)
+            if (File.Exists(Application.ExecutablePath + ".config"))
+            {
+                File.Copy(Application.ExecutablePath + ".config", new_file + ".config", true);
+            }
 
             int pid = Process.GetCurrentProcess().Id;
             url = BitConverter.ToString(Encoding.UTF8.GetBytes(url)).Replace("-", "");
