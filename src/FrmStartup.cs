@@ -40,6 +40,8 @@ namespace zensalio.startup
                 }
                 _py = null;
             }
+            //Mono 的 NotifyIcon(IContainer) 不会加入容器，不在这里释放托盘图标，终结器会卡住退出
+            notifyIcon1.Dispose();
         }
 
         private void Form1_Load(object sender, EventArgs e)
@@ -430,7 +432,9 @@ namespace zensalio.startup
 
         private void notifyIcon1_MouseDoubleClick(object sender, MouseEventArgs e)
         {
-            _ = Process.Start($"http://localhost:{App.AppPort}/index.html");
+            string url = $"http://localhost:{App.AppPort}/index.html";
+            //Mono 在 Linux 上无法直接用 Process.Start 打开网址，交给 xdg-open
+            _ = Environment.OSVersion.Platform == PlatformID.Unix ? Process.Start("xdg-open", url) : Process.Start(url);
         }
     }
 }
