@@ -176,6 +176,8 @@ namespace zensalio.startup
             int pid = Process.GetCurrentProcess().Id;
             url = BitConverter.ToString(Encoding.UTF8.GetBytes(url)).Replace("-", "");
             string arg = string.Join(" ", $" -pid={pid}", "-ver=" + ver, "-url=" + url);
+            //先隐藏窗口：Mono 的新窗体居中时若鼠标下的窗口正随进程被杀而销毁，会卡死 X
+            this.Hide();
             _ = Process.Start(new_file, arg);
         }
         /// <summary>

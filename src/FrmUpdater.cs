@@ -92,6 +92,8 @@ namespace zensalio.startup
                 return;
             }
             string arg = " -pid=" + Process.GetCurrentProcess().Id.ToString();
+            //先隐藏窗口，同 FrmStartup.StartUpdater
+            Hide();
             _ = Process.Start(name, arg);
             WindowState = FormWindowState.Minimized;
         }
