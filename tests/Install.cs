@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
@@ -27,6 +28,8 @@ namespace zensalio.startup.Tests
         public string Folder => Path.Combine(_root, "install");
         public string Download => Path.Combine(_root, "server", "download");
         public Process Launcher { get; private set; }
+        /// <summary>The requests that the update server stand-in answered.</summary>
+        public ConcurrentQueue<string> ServerLog { get; } = new ConcurrentQueue<string>();
 
         public Install(string serverArgs)
         {
@@ -35,6 +38,7 @@ namespace zensalio.startup.Tests
             _server = Process.Start(new ProcessStartInfo("python3",
                 $"\"{Path.Combine(Repo, "stubs", "update_server.py")}\" --root \"{Path.Combine(_root, "server")}\" --port {port} {serverArgs}")
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            _server.ErrorDataReceived += (s, e) => { if (e.Data != null) ServerLog.Enqueue(e.Data); };
             _server.BeginOutputReadLine();
             _server.BeginErrorReadLine();
             string host = $"http://127.0.0.1:{port}";
@@ -54,6 +58,8 @@ namespace zensalio.startup.Tests
             ZipFile.ExtractToDirectory(Path.Combine(Download, "xlib.zip"), Folder);
             File.WriteAllText(Path.Combine(Folder, "version"), version);
         }
+
+        public string Version => File.ReadAllText(Path.Combine(Folder, "version"));
 
         public Process Start()
         {
@@ -77,6 +83,12 @@ namespace zensalio.startup.Tests
         }
 
         public static string AppStatus() => Get(AppStatusUrl);
+
+        /// <summary>Waits until the app stand-in of this version runs and a launcher asked for its status.</summary>
+        public static bool AppRuns(string version, int seconds)
+        {
+            return WaitFor(() => ServedId() != null && AppStatus().Contains($"\"version\": \"{version}\""), seconds);
+        }
 
         /// <summary>Processes started from this install folder (the app stand-in, updater.exe, a new launcher).</summary>
         public int[] FolderProcesses(string name = "")

@@ -1,5 +1,4 @@
 using System.IO;
-using System.Linq;
 using Xunit;
 
 namespace zensalio.startup.Tests
@@ -17,8 +16,7 @@ namespace zensalio.startup.Tests
             install.InstallXlib("3.0.0");
             install.Start();
 
-            Assert.True(Install.WaitFor(() => Install.ServedId() != null, 30), "the app stand-in was not started or not asked for its status");
-            Assert.Contains("\"version\": \"3.0.0\"", Install.AppStatus());
+            Assert.True(Install.AppRuns("3.0.0", 30), "the app stand-in was not started or not asked for its status");
             Assert.True(Install.WaitFor(() => File.Exists(Path.Combine(install.Folder, "chrome-win", "chrome.exe")), 20), "chrome-win was not installed");
             Assert.False(install.Launcher.HasExited);
         }
@@ -37,12 +35,90 @@ namespace zensalio.startup.Tests
         }
 
         [Fact]
+        public void Job3_Install_ThroughTheUpdater()
+        {
+            using var install = new Install("3.2.0");
+            install.Start();
+
+            Assert.True(Install.AppRuns("3.2.0", 60), "the installed app did not start");
+            Assert.Equal("3.2.0", install.Version);
+            Assert.True(File.Exists(Path.Combine(install.Folder, "updated_to_3.2.0.txt")));
+            Assert.Contains(install.ServerLog, line => line.Contains("GET /download/xlib.zip"));
+            Assert.True(install.Launcher.WaitForExit(5000), "the updater did not end the first launcher");
+            Assert.True(Install.WaitFor(() => !File.Exists(Path.Combine(install.Folder, "updater.exe")), 10), "updater.exe was not deleted");
+            Assert.Empty(install.FolderProcesses("updater.exe"));
+        }
+
+        [Fact]
+        public void Job3_UpdateXlibInTheUrl_BringsXlibAgain()
+        {
+            using var install = new Install("--update-xlib 4.0.0");
+            install.InstallXlib("3.0.0");
+            install.Start();
+
+            Assert.True(Install.AppRuns("4.0.0", 60), "the updated app did not start");
+            Assert.Equal("4.0.0", install.Version);
+            Assert.Contains(install.ServerLog, line => line.Contains("GET /download/xlib.zip"));
+        }
+
+        [Fact]
+        public void Job3_FailedDownload_ShowsTheErrorAndExits()
+        {
+            using var install = new Install("4.0.0");
+            File.Delete(Path.Combine(install.Download, "update_4.0.0.zip"));
+            install.InstallXlib("3.0.0");
+            install.Start();
+
+            Assert.True(Install.Click("OK", 30), "the updater showed no error");
+            Assert.True(Install.WaitFor(() => install.FolderProcesses("updater.exe").Length == 0, 10), "the updater did not exit");
+            Assert.Equal("3.0.0", install.Version);
+        }
+
+        [Fact]
+        public void Job4_OptionalUpdate_Yes_Updates()
+        {
+            using var install = new Install("3.1.0");
+            install.InstallXlib("3.0.0");
+            install.Start();
+
+            Assert.True(Install.Click("Yes", 30), "no question was asked");
+            Assert.True(Install.AppRuns("3.1.0", 60), "the updated app did not start");
+            Assert.Equal("3.1.0", install.Version);
+        }
+
+        [Fact]
+        public void Job4_OptionalUpdate_No_StartsTheInstalledVersion()
+        {
+            using var install = new Install("3.1.0");
+            install.InstallXlib("3.0.0");
+            install.Start();
+
+            Assert.True(Install.Click("No", 30), "no question was asked");
+            Assert.True(Install.AppRuns("3.0.0", 30), "the app did not start");
+            Assert.Equal("3.0.0", install.Version);
+            Assert.False(File.Exists(Path.Combine(install.Folder, "updated_to_3.1.0.txt")));
+        }
+
+        [Fact]
+        public void Job5_SilentUpdate()
+        {
+            using var install = new Install("3.0.1");
+            install.InstallXlib("3.0.0");
+            install.Start();
+
+            Assert.True(Install.WaitFor(() => install.Version == "3.0.1", 30), "version was not updated");
+            Assert.True(File.Exists(Path.Combine(install.Folder, "updated_to_3.0.1.txt")));
+            Assert.False(File.Exists(Path.Combine(install.Folder, "silent.zip")));
+            Assert.True(Install.WaitFor(() => Install.ServedId() != null, 30), "the app did not start");
+        }
+
+        [Fact]
         public void Job7_AppEnds_LauncherExits()
         {
             using var install = new Install("3.0.0");
             install.InstallXlib("3.0.0");
             install.Start();
-            Assert.True(Install.WaitFor(() => Install.ServedId() != null, 30), "the app stand-in was not started");
+            Assert.True(Install.AppRuns("3.0.0", 30), "the app stand-in was not started");
 
             foreach (int pid in install.FolderProcesses("python.exe")) Install.Kill(pid);
 
