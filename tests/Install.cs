@@ -61,7 +61,7 @@ namespace zensalio.startup.Tests
 
         public string Version => File.ReadAllText(Path.Combine(Folder, "version"));
 
-        public Process Start()
+        public void Start()
         {
             Launcher = Process.Start(new ProcessStartInfo("mono", "zensalio.exe")
             {
@@ -72,7 +72,6 @@ namespace zensalio.startup.Tests
             });
             Launcher.BeginOutputReadLine();
             Launcher.BeginErrorReadLine();
-            return Launcher;
         }
 
         /// <summary>The id of the launcher that the running app stand-in serves, once one asked; else null.</summary>
@@ -87,7 +86,7 @@ namespace zensalio.startup.Tests
         /// <summary>Waits until the app stand-in of this version runs and a launcher asked for its status.</summary>
         public static bool AppRuns(string version, int seconds)
         {
-            return WaitFor(() => ServedId() != null && AppStatus().Contains($"\"version\": \"{version}\""), seconds);
+            return WaitFor(() => ServedId() != null && (AppStatus() ?? "").Contains($"\"version\": \"{version}\""), seconds);
         }
 
         /// <summary>Processes started from this install folder (the app stand-in, updater.exe, a new launcher).</summary>
