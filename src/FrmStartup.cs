@@ -274,6 +274,8 @@ namespace zensalio.startup
                 finally
                 {
                     _is_checking = false;
+                    //更新完成后再启动应用
+                    if (!_is_started) Invoke(new Action(StartApp));
                 }
             })
             { IsBackground = true }.Start();
@@ -321,11 +323,6 @@ namespace zensalio.startup
             else if (code == 3)
             {
                 SilentUpdate(ver, url);
-                if (!_is_started)
-                {
-                    System.Threading.Thread.Sleep(1000 * 3);
-                    StartApp();
-                }
             }
             else
             {

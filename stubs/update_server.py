@@ -7,12 +7,14 @@ Lays out ROOT/download/ from its arguments and serves ROOT on 127.0.0.1 with Pyt
   chrome-win.zip  a blank chrome-win/chrome.exe
   update_V.zip    for each version V offered, holding updated_to_V.txt (update_xlib_V.zip with --update-xlib)
 
-  python3 stubs/update_server.py --root DIR [--port 8000] [--update-xlib] VERSION [VERSION ...]
+  python3 stubs/update_server.py --root DIR [--port 8000] [--update-xlib] [--delay S] VERSION [VERSION ...]
+--delay holds each update package back S seconds, as a slow link does.
 """
 import argparse
 import functools
 import http.server
 import os
+import time
 import zipfile
 
 HERE = os.path.dirname(os.path.abspath(__file__))
@@ -36,17 +38,28 @@ def lay_out(root, port, versions, update_xlib, python_exe):
         f.write("\r\n".join(lines) + "\r\n")
 
 
+class Handler(http.server.SimpleHTTPRequestHandler):
+    delay = 0
+
+    def do_GET(self):
+        if os.path.basename(self.path).startswith("update_"):
+            time.sleep(self.delay)
+        super().do_GET()
+
+
 def main():
     parser = argparse.ArgumentParser(description="update server stand-in")
     parser.add_argument("--root", required=True, help="folder to lay out and serve")
     parser.add_argument("--port", type=int, default=8000)
     parser.add_argument("--update-xlib", action="store_true", help="package URLs that hold update_xlib")
+    parser.add_argument("--delay", type=float, default=0, help="seconds to hold back each update package")
     parser.add_argument("--python-exe", default=os.path.join(HERE, "python", "bin", "python.exe"))
     parser.add_argument("versions", nargs="+", metavar="VERSION")
     args = parser.parse_args()
 
     lay_out(args.root, args.port, args.versions, args.update_xlib, args.python_exe)
-    handler = functools.partial(http.server.SimpleHTTPRequestHandler, directory=args.root)
+    Handler.delay = args.delay
+    handler = functools.partial(Handler, directory=args.root)
     with http.server.ThreadingHTTPServer(("127.0.0.1", args.port), handler) as server:
         print("serving %s on http://127.0.0.1:%d/" % (args.root, args.port), flush=True)
         server.serve_forever()

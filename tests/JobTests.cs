@@ -100,16 +100,16 @@ namespace zensalio.startup.Tests
         }
 
         [Fact]
-        public void Job5_SilentUpdate()
+        public void Job5_SilentUpdate_OnASlowLink_StartsTheUpdatedApp()
         {
-            using var install = new Install("3.0.1");
+            using var install = new Install("--delay 5 3.0.1");
             install.InstallXlib("3.0.0");
             install.Start();
 
             Assert.True(Install.WaitFor(() => install.Version == "3.0.1", 30), "version was not updated");
             Assert.True(File.Exists(Path.Combine(install.Folder, "updated_to_3.0.1.txt")));
             Assert.False(File.Exists(Path.Combine(install.Folder, "silent.zip")));
-            Assert.True(Install.WaitFor(() => Install.ServedId() != null, 30), "the app did not start");
+            Assert.True(Install.AppRuns("3.0.1", 30), "the app did not start, or not at the updated version");
         }
 
         [Fact]
