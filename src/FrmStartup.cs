@@ -402,21 +402,26 @@ namespace zensalio.startup
 
             new System.Threading.Thread(() =>
             {
-                string tmp_file = Path.Combine(Application.StartupPath, "chrome-win.zip");
-                if (File.Exists(tmp_file))
+                //下载失败不影响主视图
+                try
                 {
+                    string tmp_file = Path.Combine(Application.StartupPath, "chrome-win.zip");
+                    if (File.Exists(tmp_file))
+                    {
+                        File.Delete(tmp_file);
+                    }
+                    using (WebClient wc = new WebClient())
+                    {
+                        wc.DownloadFile(App.ServerHost + "/download/chrome-win.zip", tmp_file);
+                    }
+                    using (FileStream stream = new FileStream(tmp_file, FileMode.Open))
+                    {
+                        using ZipArchive zip = new ZipArchive(stream, ZipArchiveMode.Read);
+                        zip.ExtractZipFile(Application.StartupPath);
+                    }
                     File.Delete(tmp_file);
                 }
-                using (WebClient wc = new WebClient())
-                {
-                    wc.DownloadFile(App.ServerHost + "/download/chrome-win.zip", tmp_file);
-                }
-                using (FileStream stream = new FileStream(tmp_file, FileMode.Open))
-                {
-                    using ZipArchive zip = new ZipArchive(stream, ZipArchiveMode.Read);
-                    zip.ExtractZipFile(Application.StartupPath);
-                }
-                File.Delete(tmp_file);
+                catch { }
             })
             { IsBackground = true }.Start();
         }

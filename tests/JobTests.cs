@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace zensalio.startup.Tests
@@ -110,6 +111,19 @@ namespace zensalio.startup.Tests
             Assert.True(File.Exists(Path.Combine(install.Folder, "updated_to_3.0.1.txt")));
             Assert.False(File.Exists(Path.Combine(install.Folder, "silent.zip")));
             Assert.True(Install.AppRuns("3.0.1", 30), "the app did not start, or not at the updated version");
+        }
+
+        [Fact]
+        public void Job6_ChromeDownloadFails_TheLauncherGoesOn()
+        {
+            using var install = new Install("3.0.0");
+            File.Delete(Path.Combine(install.Download, "chrome-win.zip"));
+            install.InstallXlib("3.0.0");
+            install.Start();
+
+            Assert.True(Install.WaitFor(() => install.ServerLog.Any(line => line.Contains("GET /download/chrome-win.zip")), 30), "chrome-win.zip was not asked for");
+            Assert.False(install.Launcher.WaitForExit(3000), "the launcher ended when chrome-win.zip could not be had");
+            Assert.True(Install.AppRuns("3.0.0", 10), "the app did not start");
         }
 
         [Fact]
