@@ -120,10 +120,14 @@ namespace zensalio.startup
                 Process[] list = Process.GetProcessesByName("updater");
                 foreach (Process item in list)
                 {
-                    if (item.MainModule?.FileVersionInfo.LegalCopyright == "updates.example")
+                    try
                     {
-                        item.Kill();
+                        if (item.MainModule?.FileVersionInfo.LegalCopyright == "updates.example")
+                        {
+                            item.Kill();
+                        }
                     }
+                    catch { } //无法查看的进程(权限或位数不同)不是本程序的updater
                 }
                 //删除updater文件
                 string file_path = Path.Combine(Application.StartupPath, "updater.exe");
@@ -354,7 +358,7 @@ namespace zensalio.startup
                         foreach (string item in list)
                         {
                             if (item.StartsWith("#")) continue;
-                            string[] kv = item.Split('=');
+                            string[] kv = item.Split(new[] { '=' }, 2);
                             if (kv.Length <= 1) continue;
                             code = 0;
                             ver = kv[0];
