@@ -127,7 +127,7 @@ namespace zensalio.startup
                             item.Kill();
                         }
                     }
-                    catch { } //无法查看的进程(权限或位数不同)不是本程序的updater
+                    catch { } //无法查看的进程(权限或位数不同)跳过
                 }
                 //删除updater文件
                 string file_path = Path.Combine(Application.StartupPath, "updater.exe");
