@@ -364,16 +364,16 @@ namespace zensalio.startup
                             ver = kv[0];
                             url = kv[1];
                             int[] nv = App.ParseVer(ver);
-                            int[] kv2 = App.ParseVer(App.AppVersion);
-                            if (nv[0] != kv2[0])
+                            int[] cv = App.ParseVer(App.AppVersion);
+                            if (nv[0] != cv[0])
                             {
                                 code = 1;
                             }
-                            else if (nv[1] != kv2[1])
+                            else if (nv[1] != cv[1])
                             {
                                 code = 2;
                             }
-                            else if (nv[2] != kv2[2])
+                            else if (nv[2] != cv[2])
                             {
                                 code = 3;
                             }
