@@ -112,7 +112,6 @@ namespace zensalio.startup
             if (_dwpy) return;
 
             string zip = Path.Combine(Application.StartupPath, "xlib.zip");
-            string py_path = Path.Combine(new string[] { Application.StartupPath });
 
             if (File.Exists(zip))
             {
@@ -137,7 +136,7 @@ namespace zensalio.startup
             using (FileStream stream = new FileStream(zip, FileMode.Open))
             {
                 using ZipArchive zip_file = new ZipArchive(stream, ZipArchiveMode.Read);
-                zip_file.ExtractZipFile(py_path, (sum, index) =>
+                zip_file.ExtractZipFile(Application.StartupPath, (sum, index) =>
                 {
                     SafeInvoke(() =>
                     {
@@ -153,7 +152,6 @@ namespace zensalio.startup
         private void DwApp()
         {
             string zip = Path.Combine(Application.StartupPath, "update.zip");
-            string py_path = Path.Combine(new string[] { Application.StartupPath });
 
             if (File.Exists(zip))
             {
@@ -184,7 +182,7 @@ namespace zensalio.startup
             using (FileStream stream = new FileStream(zip, FileMode.Open))
             {
                 using ZipArchive zip_file = new ZipArchive(stream, ZipArchiveMode.Read);
-                zip_file.ExtractZipFile(py_path, (sum, index) =>
+                zip_file.ExtractZipFile(Application.StartupPath, (sum, index) =>
                 {
                     SafeInvoke(() =>
                     {
