@@ -141,7 +141,7 @@ namespace zensalio.startup
                     SafeInvoke(() =>
                     {
                         Text = string.Format("正在解压...({0} - {1})", sum, index);
-                        pb.Value = Convert.ToInt32(index * 100 / sum);
+                        pb.Value = index * 100 / sum;
                     });
                 });
             }
@@ -187,7 +187,7 @@ namespace zensalio.startup
                     SafeInvoke(() =>
                     {
                         Text = string.Format("正在解压...({0} - {1})", sum, index);
-                        pb.Value = Convert.ToInt32(index * 100 / sum);
+                        pb.Value = index * 100 / sum;
                     });
                 });
             }
