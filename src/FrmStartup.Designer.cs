@@ -61,7 +61,7 @@ namespace zensalio.startup
             this.Text = "zensalio";
             this.TopMost = true;
             this.TransparencyKey = System.Drawing.SystemColors.Control;
-            this.Load += new System.EventHandler(this.Form1_Load);
+            this.Load += new System.EventHandler(this.FrmStartup_Load);
             this.contextMenuStrip1.ResumeLayout(false);
             this.ResumeLayout(false);
         }

@@ -44,7 +44,7 @@ namespace zensalio.startup
             notifyIcon1.Dispose();
         }
 
-        private void Form1_Load(object sender, EventArgs e)
+        private void FrmStartup_Load(object sender, EventArgs e)
         {
             //杀死进程
             Killpid();
