@@ -11,7 +11,7 @@ namespace zensalio.startup.Tests
     public class JobTests
     {
         [Fact]
-        public void Job1_UpToDate_StartsTheAppAndFetchesChrome()
+        public void UpToDate_StartsTheAppAndFetchesChrome()
         {
             using var install = new Install("3.0.0");
             install.InstallXlib("3.0.0");
@@ -23,7 +23,7 @@ namespace zensalio.startup.Tests
         }
 
         [Fact]
-        public void Job2_MissingPython_ShowsAMessageAndStartsNothing()
+        public void MissingPython_ShowsAMessageAndStartsNothing()
         {
             using var install = new Install("3.0.0");
             Directory.CreateDirectory(Path.Combine(install.Folder, "xlib", "app"));
@@ -36,7 +36,7 @@ namespace zensalio.startup.Tests
         }
 
         [Fact]
-        public void Job3_Install_ThroughTheUpdater()
+        public void Install_ThroughTheUpdater()
         {
             using var install = new Install("3.2.0");
             install.Start();
@@ -51,7 +51,7 @@ namespace zensalio.startup.Tests
         }
 
         [Fact]
-        public void Job3_UpdateXlibInTheUrl_BringsXlibAgain()
+        public void UpdateXlibInTheUrl_BringsXlibAgain()
         {
             using var install = new Install("--update-xlib 4.0.0");
             install.InstallXlib("3.0.0");
@@ -63,7 +63,7 @@ namespace zensalio.startup.Tests
         }
 
         [Fact]
-        public void Job3_FailedDownload_ShowsTheErrorAndExits()
+        public void FailedDownload_ShowsTheErrorAndExits()
         {
             using var install = new Install("4.0.0");
             File.Delete(Path.Combine(install.Download, "update_4.0.0.zip"));
@@ -76,7 +76,7 @@ namespace zensalio.startup.Tests
         }
 
         [Fact]
-        public void Job4_OptionalUpdate_Yes_Updates()
+        public void OptionalUpdate_Yes_Updates()
         {
             using var install = new Install("3.1.0");
             install.InstallXlib("3.0.0");
@@ -88,7 +88,7 @@ namespace zensalio.startup.Tests
         }
 
         [Fact]
-        public void Job4_OptionalUpdate_No_StartsTheInstalledVersion()
+        public void OptionalUpdate_No_StartsTheInstalledVersion()
         {
             using var install = new Install("3.1.0");
             install.InstallXlib("3.0.0");
@@ -101,7 +101,7 @@ namespace zensalio.startup.Tests
         }
 
         [Fact]
-        public void Job5_SilentUpdate_OnASlowLink_StartsTheUpdatedApp()
+        public void SilentUpdate_OnASlowLink_StartsTheUpdatedApp()
         {
             using var install = new Install("--delay 5 3.0.1");
             install.InstallXlib("3.0.0");
@@ -114,7 +114,7 @@ namespace zensalio.startup.Tests
         }
 
         [Fact]
-        public void Job6_ChromeDownloadFails_TheLauncherGoesOn()
+        public void ChromeDownloadFails_TheLauncherGoesOn()
         {
             using var install = new Install("3.0.0");
             File.Delete(Path.Combine(install.Download, "chrome-win.zip"));
@@ -127,7 +127,7 @@ namespace zensalio.startup.Tests
         }
 
         [Fact]
-        public void Job7_AppEnds_LauncherExits()
+        public void AppEnds_LauncherExits()
         {
             using var install = new Install("3.0.0");
             install.InstallXlib("3.0.0");
